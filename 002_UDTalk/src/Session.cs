@@ -144,6 +144,53 @@ namespace UDTalk
     }
 
 
+    public class UtteranceContainer
+    {
+        private List<object> utteranceList;
+        private String nameStore;
+
+        public UtteranceContainer()
+        {
+            utteranceList = new List<object>();
+        }
+        public String utteranceIdentifier { get { var utterance = (Dictionary<string, object>)utteranceList[0]; return (String)utterance["utteranceIdentifier"]; } set { } }
+
+        public String Name { get => nameStore; set => nameStore = value; }
+        public String Text
+        {
+            get
+            {
+                var strb = new StringBuilder();
+                for (int i = 0; i < utteranceList.Count; i++)
+                {
+                    var utterance = (Dictionary<string, object>)utteranceList[i];
+                    strb.Append(utterance["text"]);
+                }
+                return strb.ToString();
+            }
+            set { }
+        }
+        public void Add(Dictionary<string, object> utterance)
+        {
+            utteranceList.Add(utterance);
+        }
+
+        public void Update(Dictionary<string, object> utterance)
+        {
+            for (int i = 0; i < utteranceList.Count; i++)
+            {
+                var u = (Dictionary<string, object>)utteranceList[i];
+                if (u["utteranceIdentifier"].Equals(utterance["utteranceIdentifier"]))
+                {
+                    utteranceList.RemoveAt(i);
+                    utteranceList.Insert(i, utterance);
+                    return;
+                }
+            }
+        }
+
+    }
+
     public class MainObjWrap
     {
         private DNSSDEventManager eventManager = null;
@@ -158,8 +205,23 @@ namespace UDTalk
 
 
         public event RoomListChanged OnRoomListChanged = null;
+        public void ModuleInit()
+        {
+            eventManager = new DNSSDEventManager();
+            service = new DNSSDService();
+            browseDataDictionary = new Dictionary<String, BrowseData>();
+
+            eventManager.ServiceFound += ServiceFound;
+            eventManager.ServiceLost += ServiceLost;
+            eventManager.ServiceResolved += ServiceResolved;
+            eventManager.QueryRecordAnswered += QueryAnswered;
+            eventManager.OperationFailed += OperationFailed;
+
+            browser = service.Browse(0, 0, "_roomtalk._tcp", "", eventManager);
+        }
         public void ModuleFinish()
         {
+            if (browser != null) { browser.Stop(); }
             eventManager = null;
             service = null;
             browser = null;
@@ -307,53 +369,6 @@ namespace UDTalk
                 roomSession.Remove(kvp.Key);
             }
         }
-        public class UtteranceContainer
-        {
-            private List<object> utteranceList;
-            private String nameStore;
-
-            public UtteranceContainer()
-            {
-                utteranceList = new List<object>();
-            }
-            public String utteranceIdentifier { get { var utterance = (Dictionary<string, object>)utteranceList[0]; return (String)utterance["utteranceIdentifier"]; } set { } }
-
-            public String Name { get => nameStore; set => nameStore = value; }
-            public String Text
-            {
-                get
-                {
-                    var strb = new StringBuilder();
-                    for (int i = 0; i < utteranceList.Count; i++)
-                    {
-                        var utterance = (Dictionary<string, object>)utteranceList[i];
-                        strb.Append(utterance["text"]);
-                    }
-                    return strb.ToString();
-                }
-                set { }
-            }
-            public void Add(Dictionary<string, object> utterance)
-            {
-                utteranceList.Add(utterance);
-            }
-
-            public void Update(Dictionary<string, object> utterance)
-            {
-                for (int i = 0; i < utteranceList.Count; i++)
-                {
-                    var u = (Dictionary<string, object>)utteranceList[i];
-                    if (u["utteranceIdentifier"].Equals(utterance["utteranceIdentifier"]))
-                    {
-                        utteranceList.RemoveAt(i);
-                        utteranceList.Insert(i, utterance);
-                        return;
-                    }
-                }
-            }
-
-        }
-
         public class RoomTransact
         {
             private RoomTalkClient roomTalkClient;
