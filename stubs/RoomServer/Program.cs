@@ -1,7 +1,7 @@
 // Stand-in for the room server, which these machines lack. Each room listens on its own port;
 // every packet a client sends is relayed unchanged to the room's other clients and logged as one
-// line. A client's "connecting" is answered, to that client alone, with the trial notice: this
-// stand-in is always unpaid. The rooms are advertised with the project's RoomTalkAdvertiser and
+// line, and so is each client's leaving. A client's "connecting" is answered, to that client
+// alone, with the trial notice: this stand-in is always unpaid. The rooms are advertised with the project's RoomTalkAdvertiser and
 // registered with the Bonjour stand-in as _roomtalk._tcp. Ctrl-C withdraws them.
 // Usage: RoomServer.exe [--port FIRST_PORT] [--address ADDRESS] [--trial SECONDS] ROOM[:PASSWORD]...
 using System;
@@ -84,9 +84,19 @@ namespace RoomServer
                 catch (Exception) { return; }
                 var client = new RoomTalkClient(socket);
                 client.ReceiveData = (c, data) => Relay(room, c, data);
-                client.CloseSocket = c => { lock (room.Clients) { room.Clients.Remove(c); } };
+                client.CloseSocket = c => Leave(room, c);
                 lock (room.Clients) { room.Clients.Add(client); }
                 client.BeginReceive();
+            }
+        }
+
+        private void Leave(Room room, RoomTalkClient client)
+        {
+            bool removed;
+            lock (room.Clients) { removed = room.Clients.Remove(client); }
+            if (removed)
+            {
+                lock (Log) { Log.WriteLine("{0}\tleft", room.Name); Log.Flush(); }
             }
         }
 
