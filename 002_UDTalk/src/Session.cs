@@ -134,6 +134,11 @@ namespace UDTalk
                         }
                     }
                 }
+                else
+                {
+                    DisConnect(); // closed by the server
+                    return;
+                }
                 currentSocket.BeginReceive(buffer, 0, BUFFER_SIZE, SocketFlags.None, new AsyncCallback(OnReadSocket), this);
             }
             catch

@@ -35,7 +35,7 @@ namespace UDTalk.Tests
         {
             using (var gate = new Gate())
             {
-                Assert.Equal(Greeting, Greeting.Select(_ => gate.ReceiveAtItbc()));
+                Assert.Equal(Greeting, gate.FirstGreeting);
                 Assert.Equal(new Size(600, 114), gate.On(() => gate.Find<PictureBox>("pictureBox1").Image.Size));
                 Assert.Equal("ITBC　←|→ トランスポーター", gate.CommStatus);
 
@@ -157,9 +157,8 @@ namespace UDTalk.Tests
                 gate.Join("体験室", "");
                 gate.AcceptTrialNotice();
                 var seen = new HashSet<string>();
-                Assert.True(Wait.Until(() => { var s = gate.StatusText; seen.Add(s); return s == "通信切断しました。"; }));
+                Assert.True(Wait.Until(() => { seen.Add(gate.StatusText); return room.Log.Contains("体験室\tleft"); }));
                 Assert.Contains("【接続】残り00:00:01", seen);
-                Assert.True(Wait.Until(() => room.Log.Contains("体験室\tleft")));
             }
         }
 

@@ -99,9 +99,13 @@ namespace UDTalk.Tests
         public UDGate.UDGateMain Form;
         private readonly Thread ui;
 
+        public readonly List<string> FirstGreeting;
+
         public Gate()
         {
             Itbc.Client.ReceiveTimeout = 10000;
+            // the link's port is free again once the previous window has closed it
+            Assert.True(Wait.Until(() => { try { new UdpClient(new IPEndPoint(IPAddress.Loopback, 6972)).Close(); return true; } catch (SocketException) { return false; } }));
             UDGate.Program.MainForm = null;
             var main = typeof(UDGate.Program).GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
             ui = new Thread(() => main.Invoke(null, null));
@@ -109,6 +113,7 @@ namespace UDTalk.Tests
             ui.Start();
             Assert.True(Wait.Until(() => UDGate.Program.MainForm != null && UDGate.Program.MainForm.IsHandleCreated));
             Form = UDGate.Program.MainForm;
+            FirstGreeting = Enumerable.Range(0, 6).Select(_ => ReceiveAtItbc()).ToList();
         }
 
         public T On<T>(Func<T> f) { return (T)Form.Invoke(f); }
@@ -147,10 +152,10 @@ namespace UDTalk.Tests
         public void AcceptTrialNotice()
         {
             Form notice = null;
-            Assert.True(Wait.Until(() => (notice = On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "トライアルモードを検出"))) != null));
+            Assert.True(Wait.Until(() => (notice = On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "トライアルモードを検出"))) != null), "no trial notice");
             notice.Invoke((MethodInvoker)notice.Close);
             // Mono's window ends its message loop only when it is closed after the notice's loop is left.
-            Assert.True(Wait.Until(() => On(() => Application.OpenForms.Count) == 1));
+            Assert.True(Wait.Until(() => On(() => Application.OpenForms.Count) == 1), "trial notice stays");
             Thread.Sleep(500);
         }
 
