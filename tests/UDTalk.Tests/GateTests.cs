@@ -172,6 +172,8 @@ namespace UDTalk.Tests
                 gate.AcceptTrialNotice();
                 gate.Do(() => gate.Find<Button>("ByeRoom").PerformClick());
                 Assert.True(Wait.Until(() => gate.StatusText == "通信切断しました。"));
+                Thread.Sleep(1500); // the trial countdown is over with the room
+                Assert.Equal("通信切断しました。", gate.StatusText);
 
                 gate.Join("退室", "");
                 gate.AcceptTrialNotice();

@@ -454,6 +454,7 @@ namespace UDGate
         private void UDTalk_OperatorClosed(UDTalk.RoomTalkOperator op)
         {
             this.StatusText.Text = ("通信切断しました。");
+            NetworkDisconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         public void ConnectToRoomTalkServer(UDTalk.HostInfo hostInfoList,string Password)
