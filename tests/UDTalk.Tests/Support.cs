@@ -119,8 +119,9 @@ namespace UDTalk.Tests
         public T On<T>(Func<T> f) { return (T)Form.Invoke(f); }
         public void Do(Action a) { Form.Invoke(a); }
         public T Find<T>(string name) where T : Control { return (T)Form.Controls.Find(name, true)[0]; }
-        public string StatusText { get { return On(() => ((StatusStrip)Find<StatusStrip>("statusStrip1")).Items["StatusText"].Text); } }
-        public string CommStatus { get { return On(() => ((StatusStrip)Find<StatusStrip>("statusStrip1")).Items["CommStatus"].Text); } }
+        public string StatusText { get { return StatusItem("StatusText"); } }
+        public string CommStatus { get { return StatusItem("CommStatus"); } }
+        private string StatusItem(string name) { return On(() => Find<StatusStrip>("statusStrip1").Items[name].Text); }
         public List<string> Received { get { return On(() => Find<ListBox>("RecvList").Items.Cast<object>().Select(o => o.ToString()).ToList()); } }
         public List<string> Rooms { get { return On(() => Find<ListBox>("UDtalkServerList").Items.Cast<HostInfo>().Select(h => h.Name).ToList()); } }
 

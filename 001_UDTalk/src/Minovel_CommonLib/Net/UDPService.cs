@@ -19,7 +19,6 @@ namespace Minovel_CommonLib.Net
         public int Port = 0;
 
         private UdpClient udpClient;
-        private Thread receiveThread;
 
         public void Start()
         {
@@ -27,7 +26,7 @@ namespace Minovel_CommonLib.Net
             IPAddress address = UseAllAddr ? IPAddress.Any : IPAddress.Parse(Addr);
             udpClient = new UdpClient(new IPEndPoint(address, Port));
             UdpClient client = udpClient;
-            receiveThread = new Thread(() => ReceiveLoop(client));
+            Thread receiveThread = new Thread(() => ReceiveLoop(client));
             receiveThread.IsBackground = true;
             receiveThread.Start();
         }
