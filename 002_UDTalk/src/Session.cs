@@ -330,7 +330,7 @@ namespace UDTalk
 
         public void roomTalk_Join(String Addr, Int32 Port, String IndexKey)
         {
-            roomTalk_Join(Addr, Port, "", Environment.MachineName + "." + Environment.UserName, 
+            roomTalk_Join(Addr, Port, IndexKey, Environment.MachineName + "." + Environment.UserName, 
                 System.Drawing.Color.Red);
         }
 

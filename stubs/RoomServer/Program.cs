@@ -1,7 +1,9 @@
 // Stand-in for the room server, which these machines lack. Each room listens on its own port;
 // every packet a client sends is relayed unchanged to the room's other clients and logged as one
 // line, and so is each client's leaving. A client's "connecting" is answered, to that client
-// alone, with the trial notice: this stand-in is always unpaid. The rooms are advertised with the project's RoomTalkAdvertiser and
+// alone, with a "connecting" of the server's own (no name), so that the client answers with
+// "connected" and the members already in the room learn who joined, and with the trial notice:
+// this stand-in is always unpaid. The rooms are advertised with the project's RoomTalkAdvertiser and
 // registered with the Bonjour stand-in as _roomtalk._tcp. Ctrl-C withdraws them.
 // Usage: RoomServer.exe [--port FIRST_PORT] [--address ADDRESS] [--trial SECONDS] ROOM[:PASSWORD]...
 using System;
@@ -114,6 +116,7 @@ namespace RoomServer
             others.ForEach(c => c.SendData(data));
             if (text("phase") == "connecting")
             {
+                from.SendData(CommandArchiver.archiveCommand(new Dictionary<string, object> { { "phase", "connecting" } }));
                 from.SendData(CommandArchiver.archiveCommand(new Dictionary<string, object> { { "phase", "trial" }, { "trialSecond", trialSecond } }));
             }
         }

@@ -26,6 +26,7 @@ namespace UDTalk.Tests
             var peer = new Peer(room.Port);
             gate.Join(name, "");
             peer.Next("connecting");
+            peer.Next("connected"); // the window's answer to the server's own connecting
             gate.AcceptTrialNotice();
             return peer;
         }
@@ -124,6 +125,27 @@ namespace UDTalk.Tests
                 Assert.EndsWith(":1", (string)sent[2]["utteranceIdentifier"]);
                 Assert.All(sent, c => Assert.Equal(sent[0]["uniqueIdentifier"], c["sendingUniqueIdentifier"]));
                 Assert.Equal(8, gate.Received.Count(l => l != "[Start]"));
+            }
+        }
+
+        [Fact]
+        public void ItbcCaptions_ReachALibraryMemberWhoJoinedFirst_UnderTheWindowsName()
+        {
+            using (var gate = new Gate())
+            using (var room = new TestRoom(300, "会議室"))
+            {
+                var member = new lib::UDTalk.MainObjWrap();
+                var finalized = new List<string>();
+                member.roomTalk_Join("127.0.0.1", room.Port, "one", "一番", Color.Blue);
+                member.roomSession["one"].OnFinalized += c => { lock (finalized) { finalized.Add(c == null ? "" : c.Name + ":" + c.Text); } };
+                Assert.True(Wait.Until(() => room.Log.Contains("会議室\tconnecting\t一番")));
+                gate.Join("会議室", "");
+                gate.AcceptTrialNotice();
+                Assert.True(Wait.Until(() => room.Log.Contains("会議室\tconnected\tUDGate")));
+
+                gate.SendFromItbc("INPUTadd:@[CR]続き@[CR]:");
+                Assert.True(Wait.Until(() => { lock (finalized) { return finalized.Contains("UDGate:続き"); } }));
+                member.roomTalk_Destory();
             }
         }
 

@@ -58,7 +58,7 @@ namespace LibraryTests
         }
 
         [Fact]
-        public void RoomTransact_AnswersConnecting_KeepsUtterances_AndResendsConnectingOnNewName()
+        public void RoomTransact_KeepsTheUtterancesOfALaterJoiner_AndResendsConnectingOnNewName()
         {
             using (var room = new TestRoom(300, "部屋R"))
             {
@@ -66,9 +66,7 @@ namespace LibraryTests
                 var second = new MainObjWrap();
                 first.roomTalk_Join("127.0.0.1", room.Port, "one", "一番", Color.Blue);
                 Assert.True(Wait.Until(() => room.Log.Contains("部屋R\tconnecting\t一番")));
-                second.roomTalk_Join("127.0.0.1", room.Port, "two", "二番", Color.Green);
-                var typing = first.roomSession["one"];
-                var reading = second.roomSession["two"];
+                var reading = first.roomSession["one"];
                 var events = new List<string>();
                 Action<string, UtteranceContainer> log = (phase, c) => { lock (events) { events.Add(phase + ":" + c.Name + ":" + c.Text); } };
                 reading.OnSegmented += c => log("segmented", c);
@@ -76,9 +74,12 @@ namespace LibraryTests
                 reading.OnUpdated += c => log("updated", c);
                 reading.OnFinalized += c => log("finalized", c);
                 reading.OnRemoved += c => log("removed", c);
-                reading.OnRecieve += command => { if ((string)command["phase"] == "connecting") { lock (events) { events.Add("connecting:" + command["name"]); } } };
-                // the second one's connecting is answered with connected by the first, so the second knows who types
-                Assert.True(Wait.Until(() => room.Log.Contains("部屋R\tconnected\t一番")));
+                reading.OnRecieve += command => { if ((string)command["phase"] == "connecting" && command.ContainsKey("name")) { lock (events) { events.Add("connecting:" + command["name"]); } } };
+                second.roomTalk_Join("127.0.0.1", room.Port, "two", "二番", Color.Green);
+                var typing = second.roomSession["two"];
+                // the server greets the second one with its own connecting; the connected answer tells the first who joined
+                Assert.True(Wait.Until(() => room.Log.Contains("部屋R\tconnected\t二番")));
+                lock (events) { events.Clear(); }
 
                 typing.UtteranceTextChanged("こんにちは\r\n");
                 typing.UtteranceTextChanged("次");
@@ -87,8 +88,8 @@ namespace LibraryTests
                 Assert.True(Wait.Until(() => { lock (events) { return events.Contains("connecting:改名"); } }));
                 lock (events)
                 {
-                    Assert.Equal(new[] { "segmented:一番:", "created:一番:こんにちは", "finalized:一番:こんにちは", "segmented:一番:",
-                        "created:一番: ", "updated:一番:次", "removed:一番:次", "connecting:改名" }, events);
+                    Assert.Equal(new[] { "segmented:二番:", "created:二番:こんにちは", "finalized:二番:こんにちは", "segmented:二番:",
+                        "created:二番: ", "updated:二番:次", "removed:二番:次", "connecting:改名" }, events);
                 }
                 first.roomTalk_Destory();
                 second.roomTalk_Destory();
@@ -104,8 +105,9 @@ namespace LibraryTests
             var main = new MainObjWrap();
             main.roomTalk_Join("127.0.0.1", port, "", "一番", Color.Red);
             main.roomTalk_Join("two", "二番", Color.Red);
-            var sockets = new[] { listener.AcceptSocket(), listener.AcceptSocket() };
-            Assert.Equal(2, main.roomSession.Count);
+            main.roomTalk_Join("127.0.0.1", port, "three");
+            var sockets = new[] { listener.AcceptSocket(), listener.AcceptSocket(), listener.AcceptSocket() };
+            Assert.Equal(port, main.roomSession["three"].Port);
             Assert.All(main.roomSession.Values, s => Assert.Equal(port, s.Port));
 
             main.roomTalk_Destory();

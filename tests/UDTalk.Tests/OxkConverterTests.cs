@@ -16,6 +16,8 @@ namespace UDTalk.Tests
         {
             Assert.Equal("<font color=\"#FF0000\">赤</font><font color=\"#00FF00\"><i>緑</i></font>",
                 OxkConverter.makeHTML("{\\c&H00FF0000&}赤{\\i1}{\\c&H0000FF00&}緑{\\i0}", "", "", "", ""));
+            Assert.Equal("赤<font color=\"#0000FF\">青</font><font color=\"#00FF00\">緑</font>",
+                OxkConverter.makeHTML("赤{\\c&H000000FF&}青{\\c&H0000FF00&}緑", "", "", "", ""));
         }
 
         [Fact]

@@ -134,6 +134,7 @@ namespace UDTalk
                         else
                         {
                             stack.Add(new StringBuilder(s));
+                            builder = null;
                         }
                     }
                     else
