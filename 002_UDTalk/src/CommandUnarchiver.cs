@@ -90,8 +90,7 @@ namespace UDTalk
 						var jsonObject = JsonConvert.DeserializeObject<Dictionary<string, object>>(catchedString);
 						foreach (var item in jsonObject)
 						{
-							// A duplicate key throws, and the catch then returns only the entries
-							// added so far.
+							// A duplicate key throws, and the catch then returns an empty result.
 							retDict.Add(item.Key, item.Value);
 						}
 					}
@@ -106,8 +105,8 @@ namespace UDTalk
 			}
 			catch (Exception)
 			{
-				// Any parse failure yields the partial result, not an error.
-				return retDict;
+				// Any parse failure yields an empty result, as a bad length does.
+				return new Dictionary<string, object>();
 			}
 
 		}

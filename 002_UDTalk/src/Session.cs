@@ -63,7 +63,7 @@ namespace UDTalk
             }
             catch (Exception)
             {
-                currentSocket = null;
+                DisConnect();
                 return false;
             }
             return true;
@@ -123,7 +123,13 @@ namespace UDTalk
                             Buffer.BlockCopy(receiveBuffer.ToArray(), 0, packetData, 0, currentDataLength);
                             if (this.ReceiveData != null)
                             {
-                                this.ReceiveData(packetData);
+                                try
+                                {
+                                    this.ReceiveData(packetData);
+                                }
+                                catch (Exception)
+                                {
+                                }
                             }
                             receiveBuffer.RemoveRange(0, currentDataLength);
                             currentDataLength = 0;
@@ -227,6 +233,7 @@ namespace UDTalk
         public void ModuleFinish()
         {
             if (browser != null) { browser.Stop(); }
+            if (resolver != null) { resolver.Stop(); }
             eventManager = null;
             service = null;
             browser = null;
@@ -468,115 +475,119 @@ namespace UDTalk
             }
             public void OnRecvData(byte[] data)
             {
-                Dictionary<string, object> obj = CommandUnarchiver.unarchiveCommand(data);
-
-                String uid = (obj.ContainsKey("uniqueIdentifier")) ? (String)obj["uniqueIdentifier"] : "";
-                var phase = (String)obj["phase"];
-                Debug.Print("[roomTalk_OnRecvData] {0}/{1} ", phase, uid);
-
-                if (OnRecieve != null)
+                lock (connectionInfoDictionary)
                 {
-                    OnRecieve(obj);
-                }
+                    Dictionary<string, object> obj = CommandUnarchiver.unarchiveCommand(data);
 
-                if (phase == "initialize")
-                {
-                    if (OnInitialize != null) { OnInitialize(); }
+                    String uid = (obj.ContainsKey("uniqueIdentifier")) ? (String)obj["uniqueIdentifier"] : "";
+                    var phase = (String)obj["phase"];
+                    Debug.Print("[roomTalk_OnRecvData] {0}/{1} ", phase, uid);
 
-                }
-                else if (phase == "connecting")
-                {
-                    // サーバからの場合
-                    SendConnected();
-
-                    if (OnConnecting != null) { OnConnecting(); }
-                    
-                }
-                else if (phase == "connected")
-                { 
-                    // クライアントは、connectingで自分に送られてきた場合
-                    connectionInfoDictionary[uid] = obj;
-
-                    if (OnConnected != null) { OnConnected(); }
-                }
-                else 
-                {
-                    try
+                    if (OnRecieve != null)
                     {
-                        var obj1 = obj;
-                        String uuid = "";
-                        if (obj.ContainsKey("utteranceIdentifier"))
-                        {
-                            uuid = (String)obj1["utteranceIdentifier"];
-                        }
+                        OnRecieve(obj);
+                    }
 
-                        if (phase == "segmented")
+                    if (phase == "initialize")
+                    {
+                        if (OnInitialize != null) { OnInitialize(); }
+
+                    }
+                    else if (phase == "connecting")
+                    {
+                        // サーバからの場合
+                        SendConnected();
+
+                        if (OnConnecting != null) { OnConnecting(); }
+                    
+                    }
+                    else if (phase == "connected")
+                    { 
+                        // クライアントは、connectingで自分に送られてきた場合
+                        connectionInfoDictionary[uid] = obj;
+
+                        if (OnConnected != null) { OnConnected(); }
+                    }
+                    else 
+                    {
+                        try
                         {
-                            if (connectionInfoDictionary.ContainsKey(uid))
+                            var obj1 = obj;
+                            String uuid = "";
+                            if (obj.ContainsKey("utteranceIdentifier"))
                             {
-                                if (!utteranceContainerDictionary.ContainsKey(uuid))
-                                {
-                                    var cInfo = (Dictionary<string, object>)connectionInfoDictionary[uid];
+                                uuid = (String)obj1["utteranceIdentifier"];
+                            }
 
-                                    var Contener = new UtteranceContainer();
-                                    Contener.Name = (String)cInfo["name"];
-                                    utteranceContainerDictionary[uuid] = Contener;
-                                    utteranceContainerList.Add(Contener);
+                            if (phase == "segmented")
+                            {
+                                if (connectionInfoDictionary.ContainsKey(uid))
+                                {
+                                    if (!utteranceContainerDictionary.ContainsKey(uuid))
+                                    {
+                                        var cInfo = (Dictionary<string, object>)connectionInfoDictionary[uid];
+
+                                        var Contener = new UtteranceContainer();
+                                        Contener.Name = (String)cInfo["name"];
+                                        utteranceContainerDictionary[uuid] = Contener;
+                                        utteranceContainerList.Add(Contener);
+                                    }
+                                    UtteranceContainer contener = utteranceContainerDictionary[uuid];
+
+                                    contener.Add(obj1);
+
+                                    if (OnSegmented != null) { OnSegmented(contener); }
+
+
                                 }
+                            }
+                            else if (phase == "created" || phase == "updated" || phase == "finalized" || phase == "modified")
+                            {
+                                UtteranceContainer contener = null;
+                                if (utteranceContainerDictionary.ContainsKey(uuid))
+                                {
+                                    contener = utteranceContainerDictionary[uuid];
+                                    contener.Update(obj1);
+                                }
+
+                                if (phase == "created")
+                                {
+                                    if (OnCreated != null) { OnCreated(contener); }
+                                }
+                                if (phase == "updated")
+                                {
+                                    if (OnUpdated != null) { OnUpdated(contener); }
+                                }
+                                if (phase == "finalized")
+                                {
+                                    if (OnFinalized != null) { OnFinalized(contener); }
+                                }
+                                if (phase == "modified")
+                                {
+                                    if (OnModified != null) { OnModified(contener); }
+                                }
+
+                            }
+                            else if (phase == "direct")
+                            {
+                                if (OnDirect != null) { OnDirect(); }
+                            }
+                            else if (phase == "removed")
+                            {
                                 UtteranceContainer contener = utteranceContainerDictionary[uuid];
 
-                                contener.Add(obj1);
+                                if (OnRemoved != null) { OnRemoved(contener); }
 
-                                if (OnSegmented != null) { OnSegmented(contener); }
-
-
+                                utteranceContainerDictionary.Remove(uuid);
+                                utteranceContainerList.Remove(contener);
                             }
                         }
-                        else if (phase == "created" || phase == "updated" || phase == "finalized" || phase == "modified")
+                        catch (Exception ex)
                         {
-                            UtteranceContainer contener = null;
-                            if (utteranceContainerDictionary.ContainsKey(uuid))
-                            {
-                                contener = utteranceContainerDictionary[uuid];
-                                contener.Update(obj1);
-                            }
-
-                            if (phase == "created")
-                            {
-                                if (OnCreated != null) { OnCreated(contener); }
-                            }
-                            if (phase == "updated")
-                            {
-                                if (OnUpdated != null) { OnUpdated(contener); }
-                            }
-                            if (phase == "finalized")
-                            {
-                                if (OnFinalized != null) { OnFinalized(contener); }
-                            }
-                            if (phase == "modified")
-                            {
-                                if (OnModified != null) { OnModified(contener); }
-                            }
-
-                        }
-                        else if (phase == "direct")
-                        {
-                            if (OnDirect != null) { OnDirect(); }
-                        }
-                        else if (phase == "removed")
-                        {
-                            UtteranceContainer contener = utteranceContainerDictionary[uuid];
-
-                            if (OnRemoved != null) { OnRemoved(contener); }
-
-                            utteranceContainerDictionary.Remove(uuid);
-                            utteranceContainerList.Remove(contener);
+                            Debug.Print("[roomTalk_OnRecv] {0}/{1}-{2} ", phase, uid, ex.Message);
                         }
                     }
-                    catch (Exception ex)
-                    {
-                        Debug.Print("[roomTalk_OnRecv] {0}/{1}-{2} ", phase, uid, ex.Message);
-                    }
+
                 }
             }
 
@@ -601,7 +612,10 @@ namespace UDTalk
                     roomTalkClient = null;
                 }
 
-                connectionInfoDictionary[uniqueIdentifier] = obj;
+                lock (connectionInfoDictionary)
+                {
+                    connectionInfoDictionary[uniqueIdentifier] = obj;
+                }
             }
             public void SendConnected()
             {
@@ -684,6 +698,12 @@ namespace UDTalk
                     }
                     else
                     {
+                        if (currentUtteranceIdentifier == "" && Text.TrimEnd() != "")
+                        {
+                            currentUtteranceIdentifier = Guid.NewGuid().ToString();
+                            SendUtterance("segmented", "", currentUtteranceIdentifier);
+                            SendUtterance("created", " ", currentUtteranceIdentifier);
+                        }
                         if (Text != "")
                         {
                             SendUtterance("updated", Text, currentUtteranceIdentifier);
@@ -691,14 +711,8 @@ namespace UDTalk
                         else
                         {
                             SendUtterance("removed", Text, currentUtteranceIdentifier);
+                            currentUtteranceIdentifier = "";
                         }
-                    }
-
-                    if (currentUtteranceIdentifier == "" && Text.TrimEnd() != "")
-                    {
-                        currentUtteranceIdentifier = Guid.NewGuid().ToString();
-                        SendUtterance("segmented", "", currentUtteranceIdentifier);
-                        SendUtterance("created", " ", currentUtteranceIdentifier);
                     }
                 }
                 catch

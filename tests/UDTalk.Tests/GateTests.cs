@@ -79,6 +79,41 @@ namespace UDTalk.Tests
             }
         }
 
+        // Another room server, at 127.0.0.2, advertises its rooms (none: withdraws them).
+        private static void AdvertiseFromAnotherHost(int port, params string[] rooms)
+        {
+            var hosts = rooms.Select(r => new Dictionary<string, object> { { "name", r }, { "hostName", "other" }, { "addressString", "127.0.0.1" }, { "portNo", port }, { "password", "" } }).ToList();
+            var data = CommandArchiver.archiveCommand(new Dictionary<string, object> { { "phase", "hosts" }, { "protocol", "_roomtalk" }, { "hosts", hosts }, { "publishToken", System.Guid.NewGuid().ToString() } });
+            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+            {
+                udp.Send(data, data.Length, "239.0.0.0", 51947);
+            }
+        }
+
+        [Fact]
+        public void RoomList_KeepsTheSelectionOnRefresh_AndJoinTakesTheRoomChosenAfterItGoes()
+        {
+            using (var gate = new Gate())
+            using (var room = new TestRoom(300, "部屋1", "部屋2"))
+            {
+                System.Func<string> selected = () => gate.On(() => { var list = gate.Find<ListBox>("UDtalkServerList"); return list.SelectedIndex < 0 ? null : list.GetItemText(list.SelectedItem); });
+                System.Action<string> select = name => gate.Do(() => { var list = gate.Find<ListBox>("UDtalkServerList"); list.SelectedIndex = list.FindStringExact(name); });
+                Assert.True(Wait.Until(() => gate.Rooms.Count == 2));
+                select("部屋2");
+                AdvertiseFromAnotherHost(room.Port, "別室");
+                Assert.True(Wait.Until(() => gate.Rooms.Contains("別室")));
+                Assert.Equal("部屋2", selected());
+
+                select("別室");
+                AdvertiseFromAnotherHost(room.Port);
+                Assert.True(Wait.Until(() => !gate.Rooms.Contains("別室")));
+                Assert.Null(selected());
+                gate.Do(() => gate.Find<Button>("JoinRoom").PerformClick());
+                gate.AcceptTrialNotice();
+                Assert.True(Wait.Until(() => gate.On(() => gate.Form.Text) == "トランスポーター - 別室"));
+            }
+        }
+
         [Fact]
         public void Join_ChecksThePassword_ThenConnectsWithTheUserNameAndColour()
         {
@@ -202,6 +237,41 @@ namespace UDTalk.Tests
                 room.Server.Stop();
                 Assert.True(Wait.Until(() => gate.StatusText == "通信切断しました。"));
             }
+        }
+
+        [Fact]
+        public void RoomConnection_ReportsItsEndOnce_OnAClose_AReset_OrDispose()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var ends = new List<string>();
+            System.Func<string, System.Tuple<RoomTalkClient, Socket>> open = name =>
+            {
+                var client = new RoomTalkClient();
+                Assert.True(client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+                client.CloseSocket = c => { lock (ends) { ends.Add(name); } };
+                var server = listener.AcceptSocket();
+                client.BeginReceive();
+                return System.Tuple.Create(client, server);
+            };
+            System.Func<string, bool> ended = name => Wait.Until(() => { lock (ends) { return ends.Contains(name); } });
+
+            open("closed").Item2.Close();
+            Assert.True(ended("closed"));
+
+            var reset = open("reset").Item2;
+            reset.LingerState = new LingerOption(true, 0);
+            reset.Close();
+            Assert.True(ended("reset"));
+
+            var disposed = open("disposed").Item1;
+            var sendThread = (Thread)typeof(RoomTalkClient).GetField("sendDataThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(disposed);
+            disposed.Dispose();
+            Assert.True(Wait.Until(() => !sendThread.IsAlive));
+
+            Thread.Sleep(500);
+            lock (ends) { Assert.Equal(new[] { "closed", "reset", "disposed" }, ends); }
+            listener.Stop();
         }
 
         [Fact]

@@ -58,7 +58,7 @@ namespace LibraryTests
         }
 
         [Fact]
-        public void RoomTransact_KeepsTheUtterancesOfALaterJoiner_AndResendsConnectingOnNewName()
+        public void RoomTransact_KeepsTheUtterancesOfALaterJoiner_PastAFailingHandler_AndResendsConnectingOnNewName()
         {
             using (var room = new TestRoom(300, "部屋R"))
             {
@@ -75,6 +75,7 @@ namespace LibraryTests
                 reading.OnFinalized += c => log("finalized", c);
                 reading.OnRemoved += c => log("removed", c);
                 reading.OnRecieve += command => { if ((string)command["phase"] == "connecting" && command.ContainsKey("name")) { lock (events) { events.Add("connecting:" + command["name"]); } } };
+                reading.OnConnected += () => { throw new InvalidOperationException("a caller's handler fails"); };
                 second.roomTalk_Join("127.0.0.1", room.Port, "two", "二番", Color.Green);
                 var typing = second.roomSession["two"];
                 // the server greets the second one with its own connecting; the connected answer tells the first who joined
@@ -84,16 +85,32 @@ namespace LibraryTests
                 typing.UtteranceTextChanged("こんにちは\r\n");
                 typing.UtteranceTextChanged("次");
                 typing.UtteranceTextChanged("");
+                typing.UtteranceTextChanged("また");
                 typing.UserName = "改名";
                 Assert.True(Wait.Until(() => { lock (events) { return events.Contains("connecting:改名"); } }));
                 lock (events)
                 {
                     Assert.Equal(new[] { "segmented:二番:", "created:二番:こんにちは", "finalized:二番:こんにちは", "segmented:二番:",
-                        "created:二番: ", "updated:二番:次", "removed:二番:次", "connecting:改名" }, events);
+                        "created:二番: ", "updated:二番:次", "removed:二番:次", "segmented:二番:", "created:二番: ", "updated:二番:また", "connecting:改名" }, events);
                 }
                 first.roomTalk_Destory();
                 second.roomTalk_Destory();
             }
+        }
+
+        [Fact]
+        public void TheRoomServerClosing_ClosesTheLibrarysConnection()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var main = new MainObjWrap();
+            main.roomTalk_Join("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "one", "一番", Color.Red);
+            var socket = listener.AcceptSocket();
+            socket.Shutdown(SocketShutdown.Send);
+            socket.ReceiveTimeout = 10000;
+            var buffer = new byte[4096];
+            while (socket.Receive(buffer) > 0) { }
+            listener.Stop();
         }
 
         [Fact]

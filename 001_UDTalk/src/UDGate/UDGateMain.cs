@@ -110,7 +110,7 @@ namespace UDGate
             {
                 if(this.UDtalkServerList.SelectedIndex>=0)
                 { 
-                    SelName=this.UDtalkServerList.Items[UDtalkServerList.SelectedIndex].ToString();
+                    SelName=this.UDtalkServerList.GetItemText(this.UDtalkServerList.SelectedItem);
                 }
 
                 this.UDtalkServerList.Items.Clear();
@@ -121,9 +121,9 @@ namespace UDGate
                     this.UDtalkServerList.Items.Add(hostInfo);
                 }
 
-                if(this.UDtalkServerList.Items.Contains(SelName))
+                if(this.UDtalkServerList.FindStringExact(SelName) >= 0)
                 { 
-                   this.UDtalkServerList.SelectedIndex = this.UDtalkServerList.Items.IndexOf(SelName);
+                   this.UDtalkServerList.SelectedIndex = this.UDtalkServerList.FindStringExact(SelName);
                 }
 
             }));
@@ -167,6 +167,7 @@ namespace UDGate
             }
             catch
             {
+                CommOff_Click(sender, e);
             }
 
         }
@@ -193,12 +194,11 @@ namespace UDGate
                         CommUDP.Transmit(groupEP.Address.ToString(), groupEP.Port, send, false);
                     }
                 }
+                Recvdat_Old = data;
             }
             catch
             {
             }
-
-            Recvdat_Old = data;
         }
 
         public List<string> ParseControlCommand(string str)
@@ -214,8 +214,8 @@ namespace UDGate
                     {
                         RecvList.Items.Add(str);
                     });
+                    this.BeginInvoke(methdInvoker);
                 }
-                this.BeginInvoke(methdInvoker);
 
                 string[] CommCamd = FieldCount[i].Split(':');
 
@@ -544,6 +544,11 @@ namespace UDGate
         {
 
             this.StatusText.Text = "接続しています・・・ :" + Address;
+            if (roomTalkOperator != null)
+            {
+                roomTalkOperator.Close();
+                roomTalkOperator.Dispose();
+            }
             roomTalkOperator = new UDTalk.RoomTalkOperator(this);
 
             roomTalkOperator.UtteranceContainerList = utteranceContainerList;
@@ -567,7 +572,7 @@ namespace UDGate
             roomTalkOperator.Username = DefUserName.Text;
             roomTalkOperator.UserColor = ColorPanel.BackColor;
 
-            string roomname=((UDTalk.HostInfo)UDtalkServerList.SelectedItem).Name;
+            string roomname=this.SelectedBrowseData.Name;
             Task t=Task.Factory.StartNew(()=>
             {
                 if (roomTalkOperator.Connect(Address, Port))

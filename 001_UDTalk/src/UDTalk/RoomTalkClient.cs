@@ -46,6 +46,7 @@ namespace UDTalk
 				disposed = true;
 				if (disposing)
 				{
+					Close();
 					if (sendDataEvent != null)
 					{
 						sendDataEvent.Dispose();
@@ -106,23 +107,24 @@ namespace UDTalk
 			}
 			catch (Exception e)
 			{
+				Close();
 			}
 		}
 
 		public void Close()
 		{
+			Socket socket = Interlocked.Exchange(ref currentSocket, null);
 			try
 			{
-                if (currentSocket != null)
+                if (socket != null)
                 {
-                    currentSocket.Shutdown(SocketShutdown.Both);
-                    currentSocket.Close();
+                    try { socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
+                    socket.Close();
+                    if (CloseSocket != null)
+                    {
+                        CloseSocket(this);
+                    }
                 }
-                if (CloseSocket != null)
-                {
-                    CloseSocket(this);
-                }
-				currentSocket = null;
 			}
 			catch (Exception e)
 			{
@@ -132,7 +134,6 @@ namespace UDTalk
 			{
 				sendDataEvent.Set();
 			}
-			sendDataEvent = null;
 		}
 
 		public void SendData(byte[] data)
@@ -171,6 +172,7 @@ namespace UDTalk
 			}
 			catch (Exception e)
 			{
+				Close();
 				return;
 			}
 
@@ -211,15 +213,18 @@ namespace UDTalk
 					receiveBuffer.RemoveRange(0, currentDataLength);
 					currentDataLength = 0;
 				}
-				currentSocket.BeginReceive(buffer, 0, BUFFER_SIZE, SocketFlags.None, OnReadSocket, this);
+				try
+				{
+					currentSocket.BeginReceive(buffer, 0, BUFFER_SIZE, SocketFlags.None, OnReadSocket, this);
+				}
+				catch (Exception e)
+				{
+					Close();
+				}
 			}
 			else
 			{
 				Close();
-				if (CloseSocket != null)
-				{
-					CloseSocket(this);
-				}
 			}
 		}
 

@@ -74,7 +74,7 @@ namespace UDTalk
 				}
 				_udpClient.JoinMulticastGroup(IPAddress.Parse("239.0.0.0"));
 				_udpClient.MulticastLoopback = true;
-				_udpClient.BeginReceive(OnReadSocket, this);;
+				_udpClient.BeginReceive(OnReadSocket, _udpClient);
 			}
 			catch (Exception e)
 			{
@@ -98,14 +98,15 @@ namespace UDTalk
 		{
 			var buffer = new byte[0];
 			IPEndPoint ip = null;
-			if (_udpClient.Client == null)
+			var udpClient = (UdpClient)ar.AsyncState;
+			if (udpClient.Client == null)
 			{
 				// ソケットが閉じられている
 				return;
 			}
 			try
 			{
-				buffer = _udpClient.EndReceive(ar, ref ip);
+				buffer = udpClient.EndReceive(ar, ref ip);
 			}
 			catch (Exception e)
 			{
@@ -115,7 +116,7 @@ namespace UDTalk
 				}
 			}
 
-			_udpClient.BeginReceive(OnReadSocket, this);
+			udpClient.BeginReceive(OnReadSocket, udpClient);
 			try
 			{
 				var dataDictionary = CommandUnarchiver.unarchiveCommand(buffer);
@@ -137,12 +138,12 @@ namespace UDTalk
 						rawHosts.Add(dic);
 					}
 					var key = ip.Address.ToString();
-					if (rawHosts.Count() != 0)
-					{
-						if (!_publishTokenDictionary.ContainsKey(key) || !_publishTokenDictionary[key].Equals(publishToken))
-						{
-							lock (_receivedHostInfoDictionary){
-								lock (_publishTokenDictionary){
+					lock (_receivedHostInfoDictionary){
+						lock (_publishTokenDictionary){
+							if (rawHosts.Count() != 0)
+							{
+								if (!_publishTokenDictionary.ContainsKey(key) || !_publishTokenDictionary[key].Equals(publishToken))
+								{
 									_publishTokenDictionary[key] = publishToken;
 									_receivedHostInfoDictionary[key] = rawHosts;
 									// イベント発動
@@ -152,14 +153,10 @@ namespace UDTalk
 									}
 								}
 							}
-						}
-					}
-					else
-					{
-						if(_receivedHostInfoDictionary.ContainsKey(key))
-						{
-							lock (_receivedHostInfoDictionary){
-								lock (_publishTokenDictionary){
+							else
+							{
+								if(_receivedHostInfoDictionary.ContainsKey(key))
+								{
 									_publishTokenDictionary.Remove(key);
 									// 消してしまう
 									_receivedHostInfoDictionary.Remove(key);

@@ -52,12 +52,18 @@ namespace UDTalkServer.Common
 			host.Add("addressString", addressString);
 			host.Add("portNo", portNo);
 			host.Add("password", password);
-			hosts.Add(host);
+			lock (hosts)
+			{
+				hosts.Add(host);
+			}
 		}
 
 		public void DeleteAll()
 		{
-			hosts.Clear();
+			lock (hosts)
+			{
+				hosts.Clear();
+			}
 		}
 
 		public void Start()
@@ -82,6 +88,8 @@ namespace UDTalkServer.Common
 			catch (Exception e)
 			{
 				udpClient = null;
+				sendHostsTimer.Dispose();
+				throw;
 			}
 		}
 
@@ -113,7 +121,11 @@ namespace UDTalkServer.Common
 				command["protocol"] = Protocol;
 				command["hosts"] = hosts;
 				command["publishToken"] = publishToken;
-				var buffer = CommandArchiver.archiveCommand(command);
+				byte[] buffer;
+				lock (hosts)
+				{
+					buffer = CommandArchiver.archiveCommand(command);
+				}
 				udpClient.Send(buffer, buffer.Length, "239.0.0.0", 51947);
 			}
 		}
