@@ -240,7 +240,7 @@ namespace UDTalk.Tests
         }
 
         [Fact]
-        public void RoomConnection_ReportsItsEndOnce_OnAClose_AReset_OrDispose()
+        public void RoomConnection_KeepsReceivingPastAFailingHandler_AndReportsItsEndOnce_OnAClose_AReset_OrDispose()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -264,13 +264,21 @@ namespace UDTalk.Tests
             reset.Close();
             Assert.True(ended("reset"));
 
+            var failing = open("failing");
+            var taken = new List<byte>();
+            failing.Item1.ReceiveData = (c, data) => { if (data[0] == 1) { throw new System.InvalidOperationException("a handler fails"); } lock (taken) { taken.Add(data[0]); } };
+            failing.Item2.Send(new byte[] { 0, 0, 0, 1, 1 });
+            failing.Item2.Send(new byte[] { 0, 0, 0, 1, 2 });
+            Assert.True(Wait.Until(() => { lock (taken) { return taken.Contains(2); } }));
+            failing.Item1.Close();
+
             var disposed = open("disposed").Item1;
             var sendThread = (Thread)typeof(RoomTalkClient).GetField("sendDataThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(disposed);
             disposed.Dispose();
             Assert.True(Wait.Until(() => !sendThread.IsAlive));
 
             Thread.Sleep(500);
-            lock (ends) { Assert.Equal(new[] { "closed", "reset", "disposed" }, ends); }
+            lock (ends) { Assert.Equal(new[] { "closed", "reset", "failing", "disposed" }, ends); }
             listener.Stop();
         }
 

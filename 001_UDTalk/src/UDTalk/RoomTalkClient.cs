@@ -88,6 +88,10 @@ namespace UDTalk
 			}
 			catch (Exception e)
 			{
+				if (currentSocket != null)
+				{
+					currentSocket.Close();
+				}
 				currentSocket = null;
 				return false;
 			}
@@ -207,7 +211,13 @@ namespace UDTalk
 
 					if(ReceiveData != null)
 					{
-						ReceiveData(this, dataBuffer);
+						try
+						{
+							ReceiveData(this, dataBuffer);
+						}
+						catch (Exception e)
+						{
+						}
 					}
 
 					receiveBuffer.RemoveRange(0, currentDataLength);
