@@ -94,12 +94,8 @@ namespace RoomServer
 
         private void Leave(Room room, RoomTalkClient client)
         {
-            bool removed;
-            lock (room.Clients) { removed = room.Clients.Remove(client); }
-            if (removed)
-            {
-                lock (Log) { Log.WriteLine("{0}\tleft", room.Name); Log.Flush(); }
-            }
+            lock (room.Clients) { room.Clients.Remove(client); }
+            lock (Log) { Log.WriteLine("{0}\tleft", room.Name); Log.Flush(); }
         }
 
         private void Relay(Room room, RoomTalkClient from, byte[] data)

@@ -36,7 +36,6 @@ namespace UDTalk
         private Control owner;
         private RoomTalkClient roomTalkClient;
         private Dictionary<string, Dictionary<string, object>> connectionInfoDictionary = new Dictionary<string, Dictionary<string, object>>();
-        private bool closed = false;
 
         public RoomTalkOperator(Control owner)
         {
@@ -131,11 +130,6 @@ namespace UDTalk
 
         private void OnCloseSocket(RoomTalkClient client)
         {
-            if (closed)
-            {
-                return;
-            }
-            closed = true;
             OnOwnerThread(() => { if (OperatorClosed != null) { OperatorClosed(this); } });
         }
 
