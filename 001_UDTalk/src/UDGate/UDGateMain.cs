@@ -188,8 +188,8 @@ namespace UDGate
 
                 if (Recvdat_Old != data)
                 {
-                    List<string> IPAddress = ParseControlCommand(data);
-                    foreach (string send in IPAddress)
+                    List<string> Replies = ParseControlCommand(data);
+                    foreach (string send in Replies)
                     {
                         CommUDP.Transmit(groupEP.Address.ToString(), groupEP.Port, send, false);
                     }
@@ -203,38 +203,38 @@ namespace UDGate
 
         public List<string> ParseControlCommand(string str)
         {
-            List<string> RetIPAddress = new List<string>();
-            MethodInvoker methdInvoker=null;
-            string[] FieldCount = str.Split('\n');
-            for (int i = 0; i < FieldCount.Count(); i++)
+            List<string> RetReplies = new List<string>();
+            MethodInvoker methodInvoker=null;
+            string[] Lines = str.Split('\n');
+            for (int i = 0; i < Lines.Count(); i++)
             {
-                if(methdInvoker==null)
+                if(methodInvoker==null)
                 {
-                   methdInvoker=new MethodInvoker(delegate
+                   methodInvoker=new MethodInvoker(delegate
                     {
                         RecvList.Items.Add(str);
                     });
-                    this.BeginInvoke(methdInvoker);
+                    this.BeginInvoke(methodInvoker);
                 }
 
-                string[] CommCamd = FieldCount[i].Split(':');
+                string[] CommCmd = Lines[i].Split(':');
 
-                for (int j = 0; j < CommCamd.Count(); j++)
+                for (int j = 0; j < CommCmd.Count(); j++)
                 {
-                    CommCamd[j] = CommCamd[j].Replace("@[CLON]", ":"); //エスケープ文字:を戻す
-                    CommCamd[j] = CommCamd[j].Replace("@[CR]", "\n"); //エスケープ文字改行を戻す
+                    CommCmd[j] = CommCmd[j].Replace("@[CLON]", ":"); //エスケープ文字:を戻す
+                    CommCmd[j] = CommCmd[j].Replace("@[CR]", "\n"); //エスケープ文字改行を戻す
                 }
 
-                if (CommCamd.Count() > 1)
+                if (CommCmd.Count() > 1)
                 {
                     if (roomTalkOperator != null)
                     {
-                        if (CommCamd[0] == "INPUT")
+                        if (CommCmd[0] == "INPUT")
                         {
-                            if (CommCamd.Length > 2)
+                            if (CommCmd.Length > 2)
                             {
 
-                                string Work = CommCamd[1];
+                                string Work = CommCmd[1];
                                 Work = Work.Replace("[COLON]", ":"); //エスケープ文字解除
                                 Work = Work.Replace("[AP]", "\'"); //エスケープ文字解除
                                 Work = Work.Replace("[CR]", ""); //エスケープ文字解除
@@ -276,12 +276,12 @@ namespace UDGate
                             }
                         }
 
-                        if (CommCamd[0] == "INPUTadd")
+                        if (CommCmd[0] == "INPUTadd")
                         {
-                            if (CommCamd.Length > 2)
+                            if (CommCmd.Length > 2)
                             {
 
-                                string Work = CommCamd[1];
+                                string Work = CommCmd[1];
                                 Work = Work.Replace("[COLON]", ":"); //エスケープ文字解除
                                 Work = Work.Replace("[AP]", "\'"); //エスケープ文字解除
                                 Work = Work.Replace("[CR]", ""); //エスケープ文字解除
@@ -331,7 +331,7 @@ namespace UDGate
                             }
                         }
 
-                        if (CommCamd[0] == "FIXstart")
+                        if (CommCmd[0] == "FIXstart")
                         {
                             //訂正開始用
                             FixedBuffer.Clear();
@@ -344,7 +344,7 @@ namespace UDGate
                             currentUtteranceIdentifier = "";
                         }
 
-                        if (CommCamd[0] == "FIXend")
+                        if (CommCmd[0] == "FIXend")
                         {
                             //訂正終了用
                             string Work = "";
@@ -381,7 +381,7 @@ namespace UDGate
                             currentUtteranceIdentifier_Last = "";
                         }
 
-                        if (CommCamd[0] == "UNDO")
+                        if (CommCmd[0] == "UNDO")
                         {
                             //消去指定
                             //削除対象は直前に発言したものだけである。
@@ -395,20 +395,20 @@ namespace UDGate
 
                         }
 
-                        if (CommCamd[0] == "FIX")
+                        if (CommCmd[0] == "FIX")
                         {
                             //訂正文章の格納
-                            FixedBuffer.Add(CommCamd[1]);
+                            FixedBuffer.Add(CommCmd[1]);
                         }
 
-                        if (CommCamd[0] == "GROUP")
+                        if (CommCmd[0] == "GROUP")
                         {
-                            if (CommCamd[1] == "GROUPINPUT")
+                            if (CommCmd[1] == "GROUPINPUT")
                             {
 
                                 //GROUPINPUTは、UDTalkサーバに自分以外の誰かがいるときのみに送られてくる
                                 //人がいないときはINPUTだけが来る。
-                                string Work = CommCamd[3];
+                                string Work = CommCmd[3];
                                 Work = Work.Replace("[COLON]", ":"); //エスケープ文字解除
                                 Work = Work.Replace("[AP]", "\'"); //エスケープ文字解除
                                 Work = Work.Replace("[CR]", ""); //エスケープ文字解除
@@ -437,7 +437,7 @@ namespace UDGate
 
 
 
-            return RetIPAddress;
+            return RetReplies;
         }
 
 
