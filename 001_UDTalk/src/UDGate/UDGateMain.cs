@@ -71,9 +71,7 @@ namespace UDGate
             //全自動連結設定
             roomTalkDetector.Start("", 51947);
 
-            EventArgs e = new EventArgs();
-
-            CommOn_Click(this, e);
+            CommOn_Click(this, EventArgs.Empty);
 
         }
 
