@@ -455,23 +455,23 @@ namespace UDGate
             NetworkDisconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
-        public void ConnectToRoomTalkServer(UDTalk.HostInfo hostInfoList,string Password)
+        public void ConnectToRoomTalkServer(UDTalk.HostInfo hostInfo,string Password)
         {
-            if (hostInfoList != null)
+            if (hostInfo != null)
             {
-                StatusChange("接続を開始・・・ :" + hostInfoList.rawHostInfo["name"]);
+                StatusChange("接続を開始・・・ :" + hostInfo.rawHostInfo["name"]);
 
                 try
                 {
-                    if (hostInfoList.rawHostInfo != null && hostInfoList.rawHostInfo["addressString"] != "" && hostInfoList.rawHostInfo["portNo"] != "")
+                    if (hostInfo.rawHostInfo != null && hostInfo.rawHostInfo["addressString"] != "" && hostInfo.rawHostInfo["portNo"] != "")
                     {
-                        this.SelectedBrowseData = hostInfoList; //Comboで何かを選んだらSetする
-                        if (hostInfoList.rawHostInfo["password"] == "" || hostInfoList.rawHostInfo["password"] == Password)
+                        this.SelectedBrowseData = hostInfo; //Comboで何かを選んだらSetする
+                        if (hostInfo.rawHostInfo["password"] == "" || hostInfo.rawHostInfo["password"] == Password)
                         {
                             int PortNumber = 0;
-                            int.TryParse(hostInfoList.rawHostInfo["portNo"], out PortNumber);
+                            int.TryParse(hostInfo.rawHostInfo["portNo"], out PortNumber);
 
-                            GoJoinRoom(hostInfoList.rawHostInfo["addressString"], PortNumber);
+                            GoJoinRoom(hostInfo.rawHostInfo["addressString"], PortNumber);
                         }
                         else
                         {
