@@ -512,11 +512,10 @@ namespace UDTalk
                     {
                         try
                         {
-                            var obj1 = obj;
                             String uuid = "";
                             if (obj.ContainsKey("utteranceIdentifier"))
                             {
-                                uuid = (String)obj1["utteranceIdentifier"];
+                                uuid = (String)obj["utteranceIdentifier"];
                             }
 
                             if (phase == "segmented")
@@ -534,7 +533,7 @@ namespace UDTalk
                                     }
                                     UtteranceContainer contener = utteranceContainerDictionary[uuid];
 
-                                    contener.Add(obj1);
+                                    contener.Add(obj);
 
                                     if (OnSegmented != null) { OnSegmented(contener); }
 
@@ -547,7 +546,7 @@ namespace UDTalk
                                 if (utteranceContainerDictionary.ContainsKey(uuid))
                                 {
                                     contener = utteranceContainerDictionary[uuid];
-                                    contener.Update(obj1);
+                                    contener.Update(obj);
                                 }
 
                                 if (phase == "created")
