@@ -599,9 +599,9 @@ namespace UDTalk
                 obj.Add("phase", "connecting");
                 obj.Add("timestamp", "");
                 obj.Add("name", UserNameStore);
-                obj.Add("balloon_color_r", (int)((double)UserColorStore.R / (double)256.0 * (double)10.0) / 10.0);
-                obj.Add("balloon_color_g", (int)((double)UserColorStore.G / (double)256.0 * (double)10.0) / 10.0);
-                obj.Add("balloon_color_b", (int)((double)UserColorStore.B / (double)256.0 * (double)10.0) / 10.0);
+                obj.Add("balloon_color_r", (int)(UserColorStore.R / 256.0 * 10.0) / 10.0);
+                obj.Add("balloon_color_g", (int)(UserColorStore.G / 256.0 * 10.0) / 10.0);
+                obj.Add("balloon_color_b", (int)(UserColorStore.B / 256.0 * 10.0) / 10.0);
                 try
                 {
                     roomTalkClient.sendData(CommandArchiver.archiveCommand(obj));
@@ -625,9 +625,9 @@ namespace UDTalk
                 obj.Add("phase", "connected");
                 obj.Add("timestamp", "");
                 obj.Add("name", UserNameStore);
-                obj.Add("balloon_color_r", (int)((double)UserColorStore.R / (double)256.0 * (double)10.0) / 10.0);
-                obj.Add("balloon_color_g", (int)((double)UserColorStore.G / (double)256.0 * (double)10.0) / 10.0);
-                obj.Add("balloon_color_b", (int)((double)UserColorStore.B / (double)256.0 * (double)10.0) / 10.0);
+                obj.Add("balloon_color_r", (int)(UserColorStore.R / 256.0 * 10.0) / 10.0);
+                obj.Add("balloon_color_g", (int)(UserColorStore.G / 256.0 * 10.0) / 10.0);
+                obj.Add("balloon_color_b", (int)(UserColorStore.B / 256.0 * 10.0) / 10.0);
                 try
                 {
                     roomTalkClient.sendData(CommandArchiver.archiveCommand(obj));

@@ -103,9 +103,9 @@ namespace UDTalk
 
         private static void AddColor(Dictionary<string, object> command, Color color)
         {
-            command.Add("balloon_color_r", (int)((double)color.R / (double)256.0 * (double)10.0) / 10.0);
-            command.Add("balloon_color_g", (int)((double)color.G / (double)256.0 * (double)10.0) / 10.0);
-            command.Add("balloon_color_b", (int)((double)color.B / (double)256.0 * (double)10.0) / 10.0);
+            command.Add("balloon_color_r", (int)(color.R / 256.0 * 10.0) / 10.0);
+            command.Add("balloon_color_g", (int)(color.G / 256.0 * 10.0) / 10.0);
+            command.Add("balloon_color_b", (int)(color.B / 256.0 * 10.0) / 10.0);
         }
 
         private void Send(Dictionary<string, object> command)
