@@ -412,7 +412,7 @@ namespace UDTalk
             public delegate void UDtalkModified(UtteranceContainer Contener);
             public delegate void UDtalkDirect();
             public delegate void UDtalkRemoved(UtteranceContainer Contener);
-            public delegate void UDtalkRecv(Dictionary<string, object> Contener);
+            public delegate void UDtalkRecv(Dictionary<string, object> Command);
 
             public String IP { get { return ServerIP; } }
             public Int32 Port { get { return ServerPort; } }
