@@ -164,16 +164,16 @@ namespace UDTalk
                     if (s.StartsWith("{\\c"))
                     {
                         var hex = s.Substring(7, 6);
-                        string fpb;
+                        string fontTag;
                         if (lastCommand != null)
                         {
-                            fpb = String.Format("</font><font color=\"#{0}\">", hex);
+                            fontTag = String.Format("</font><font color=\"#{0}\">", hex);
                         }
                         else
                         {
-                            fpb = String.Format("<font color=\"#{0}\">", hex);
+                            fontTag = String.Format("<font color=\"#{0}\">", hex);
                         }
-                        result.Append(fpb);
+                        result.Append(fontTag);
                         lastCommand = s;
                     }
                     else
